@@ -1,6 +1,5 @@
 using BusinessLogic.Logic;
 using CommonDLL.DTO;
-using DatabaseDLL.Enums;
 using DatabaseDLL.Repository;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;

@@ -1,10 +1,8 @@
 using BusinessLogic.Logic;
 using CommonDLL.DTO;
 using CommonDLL.Helper;
-using CommonDLL.Json;
 using CommonDLL.Object;
 using CommonDLL.SessionCheck;
-using CommonDLL.UserSession;
 using DatabaseDLL.Repository;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;

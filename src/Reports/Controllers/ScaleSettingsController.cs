@@ -1,6 +1,5 @@
 using BusinessLogic.Logic;
 using CommonDLL.DTO;
-using DatabaseDLL.Enums;
 using DatabaseDLL.Repository;
 using Newtonsoft.Json;
 using Reports.Base.BaseController;

@@ -1,9 +1,7 @@
 using BusinessLogic.Logic;
 using CommonDLL.DTO;
 using DatabaseDLL.Repository;
-using DevExpress.Data.Async;
 using DevExpress.Web.Mvc;
-using DevExpress.Web.Internal;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;
 using Reports.Helpers;

@@ -71,7 +71,7 @@ namespace Reports.Controllers
             {
                 ErrorLogRepository.CaptureErrorLog(GetUserIdOrDefault(), ScreenName, ex.Message, ex.StackTrace);
                 ViewData["GridException"] = ex.Message;
-                return PartialView("_userIPGridViewList", new List<UserIPDTO>());
+                return PartialView("_UserIPGridViewList", new List<UserIPDTO>());
             }
         }
 
@@ -87,7 +87,7 @@ namespace Reports.Controllers
             {
                 ErrorLogRepository.CaptureErrorLog(GetUserIdOrDefault(), ScreenName, ex.Message, ex.StackTrace);
                 ViewData["GridException"] = ex.Message;
-                return PartialView("_userIPGridViewList", new List<UserIPDTO>());
+                return PartialView("_UserIPGridViewList", new List<UserIPDTO>());
             }
         }
     }
