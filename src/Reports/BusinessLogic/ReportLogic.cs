@@ -192,7 +192,11 @@ namespace BusinessLogic.Logic
         {
             var values = new DynamicParameters();
             foreach (var parameter in parameters)
-                values.Add(parameter.Name, string.IsNullOrEmpty(parameter.Default) || parameter.Default == "null" ? null : parameter.Default);
+            {
+                var value = string.IsNullOrEmpty(parameter.Default) || parameter.Default == "null" ? null : parameter.Default;
+                // MariaDB reads the string "0" for a BIT parameter as the byte 0x30 ("Data too long"): pass a bool instead.
+                values.Add(parameter.Name, value != null && parameter.Type == "bit" ? (object)(value == "1" || value.ToLower() == "true") : value);
+            }
             return ExecuteWithParameters(name, values, timeout);
         }
 
