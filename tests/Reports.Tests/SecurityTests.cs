@@ -90,6 +90,8 @@ namespace Reports.Tests
             Assert.Contains("<td>success</td>", page);
             Assert.Contains("true", site.Post("/MyProfile/ChangeTheme", ("Theme", "Moderno"), ("Style", "Dark")));
             Assert.Contains("Theme: Moderno, style: Dark", site.Get("/MyProfile/UserThemeGridPartialView"));
+            site.Post("/MyProfile/ChangeTheme");
+            Assert.Contains("Theme: default, style: default", site.Get("/MyProfile/UserThemeGridPartialView"));
             string Change(string old, string confirm) => site.Post("/MyProfile/ChangePassword", ("OldPassword", old), ("NewPassword", "New1!"), ("ConfirmPassword", confirm));
             Assert.Contains("Please confirm your password", Change("Secret1!", "New2!"));
             Assert.Contains("The old password is not correct", Change("wrong", "New1!"));

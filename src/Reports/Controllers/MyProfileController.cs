@@ -152,7 +152,7 @@ namespace Reports.Controllers
 
                 if (string.IsNullOrEmpty(Theme))
                 {
-                    if (Response.Cookies.AllKeys.Contains("SiteTheme"))
+                    if (Request.Cookies.AllKeys.Contains("SiteTheme"))
                         Response.Cookies["SiteTheme"].Expires = DateTime.Now.AddMinutes(-99);
                 }
                 else
@@ -165,7 +165,7 @@ namespace Reports.Controllers
 
                 if (string.IsNullOrEmpty(Style))
                 {
-                    if (Response.Cookies.AllKeys.Contains("StyleSheetTheme"))
+                    if (Request.Cookies.AllKeys.Contains("StyleSheetTheme"))
                         Response.Cookies["StyleSheetTheme"].Expires = DateTime.Now.AddMinutes(-99);
                 }
                 else
