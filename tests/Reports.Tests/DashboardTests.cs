@@ -107,7 +107,9 @@ namespace Reports.Tests
             Assert.Contains("Column &#39;Token&#39; cannot be null", admin.Post(Tokens + "Add", ("DashboardId", dashboardId), ("ExpireDateTime", "2030-01-01")));
             var id = Db.Scalar<int>("SELECT Id FROM DashboardApiToken WHERE Token = @token", new { token }).ToString();
             admin.Post(Tokens + "Update", ("Id", id), ("DashboardId", dashboardId), ("Token", token + "b"), ("MaximumViewTimes", "5"), ("ExpireDateTime", "2031-02-03"), ("IP", "192.0.2.1"));
-            Assert.Contains(token + "b\" /><input name=\"MaximumViewTimes\" value=\"5\" /><input name=\"ExpireDateTime\" value=\"2031-02-03\"", admin.Get("/DashboardApiToken/Index"));
+            var page = admin.Get("/DashboardApiToken/Index");
+            Assert.Contains(token + "b\" /><input name=\"MaximumViewTimes\" value=\"5\" /><input name=\"ExpireDateTime\" value=\"2031-02-03\"", page);
+            Assert.Contains($"<a href=\"/DashboardApi/Index/{id}?token={token}b\">", page);
             Assert.DoesNotContain(token, admin.Post(Tokens + "Delete", ("Id", id)));
         }
 

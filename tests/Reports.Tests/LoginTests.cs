@@ -29,6 +29,14 @@ namespace Reports.Tests
         }
 
         [Fact]
+        public void ASignedInUserWhoSignsInAgainGetsTheRefusalNotAnError()
+        {
+            var site = Site.NewUser(out _);
+            Assert.Contains(Refused, site.SignIn("nobody@test.local", "wrong"));
+            Assert.Equal(System.Net.HttpStatusCode.OK, site.LastStatus);
+        }
+
+        [Fact]
         public void ExpiredUserIsRefused()
         {
             var email = Db.Unique("expired") + "@test.local";

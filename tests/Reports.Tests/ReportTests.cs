@@ -135,6 +135,22 @@ namespace Reports.Tests
         }
 
         [Fact]
+        public void AReportGridShowsItsRowsPerPageAndThePagerReachesTheNextRows()
+        {
+            var p = NewProcedures();
+            var site = NewReportUser(p, out var reportId, out _);
+            Db.Execute("UPDATE Report SET RowsPerPage = 2 WHERE Id = @reportId", new { reportId });
+            var first = site.Get("/ReportData/Index/" + reportId);
+            Assert.Contains("<td>pear</td>", first);
+            Assert.DoesNotContain("<td>carrot</td>", first);
+            Assert.Contains("page=2\" data-target=\"ReportDataGrid\"", first);
+            var second = site.Post("/ReportData/ReportDataGridViewPartial?page=2");
+            Assert.Contains("<td>carrot</td>", second);
+            Assert.DoesNotContain("<td>pear</td>", second);
+            Drop(p);
+        }
+
+        [Fact]
         public void ADropDownOfAProcedureNotConfiguredForTheReportIsRefused()
         {
             var p = Db.Unique("none");
