@@ -59,11 +59,14 @@ namespace Reports.Tests
             Assert.Contains("/DashboardDesign/GetReport?Id=" + id, admin.Get(path));
             var roleId = Role(userId, id);
             Assert.Contains("User not allowed to view this screen", user.Get(path));
+            Assert.Contains("User not allowed to view this screen", user.Post("/DashboardDesign/SaveReport?Id=" + id, ("layout", "mine")));
             Db.Execute("UPDATE DashboardRole SET CanEdit = 1 WHERE RoleId = @roleId", new { roleId });
             Assert.Contains("/DashboardDesign/SaveReport?Id=" + id, user.Get("/DashboardDesign/Index?Id=" + id));
+            Assert.Contains("Report saved", user.Post("/DashboardDesign/SaveReport?Id=" + id, ("layout", "mine")));
             Db.Execute("UPDATE Dashboard SET IsLocked = 1 WHERE Id = @id", new { id });
             Assert.Contains("Dashboard is locked for editing", admin.Get(path));
             Assert.Contains("Dashboard is locked for editing", user.Get(path));
+            Assert.Contains("Dashboard is locked for editing", admin.Post("/DashboardDesign/SaveReport?Id=" + id, ("layout", "locked")));
         }
 
         [Fact]
@@ -148,6 +151,7 @@ namespace Reports.Tests
             Assert.Contains("data-load=\"/DashboardApi/GetReport\"", page);
             Assert.DoesNotContain("<nav>", page);
             Assert.Contains("<pre>public layout</pre><dl><dt>UserId</dt><dd>" + userId + "</dd>", visitor.Get("/DashboardApi/GetReport"));
+            Assert.Contains("Error processing the request", visitor.Get("/DashboardApi/GetReport"));
             Assert.Equal(2, Db.Scalar<int>("SELECT CurrentViewTimes FROM DashboardApiToken WHERE Id = @id", new { id }));
         }
     }

@@ -11,7 +11,7 @@ namespace Reports.Tests
             Db.Execute($"CREATE TABLE {p} (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(50), Kind INT); INSERT INTO {p} (Name, Kind) VALUES ('apple', 1), ('pear', 1), ('carrot', 2)");
             Db.Execute($"CREATE PROCEDURE {p}_list(IN UserId INT, IN Search VARCHAR(50), IN Kind INT, IN Big BIT) SELECT t.Id, t.Name, t.Kind FROM {p} t WHERE t.Name LIKE CONCAT('%', IFNULL(Search, ''), '%') AND t.Kind = IFNULL(Kind, t.Kind)");
             Db.Execute($"CREATE PROCEDURE {p}_add(IN UserId INT, IN Name VARCHAR(50), IN Kind INT) INSERT INTO {p} (Name, Kind) VALUES (Name, Kind)");
-            Db.Execute($"CREATE PROCEDURE {p}_edit(IN Id INT, IN Name VARCHAR(50)) UPDATE {p} t SET t.Name = Name WHERE t.Id = Id");
+            Db.Execute($"CREATE PROCEDURE {p}_edit(IN Id INT, IN Name VARCHAR(50), IN UserId INT) UPDATE {p} t SET t.Name = CONCAT(Name, UserId) WHERE t.Id = Id");
             Db.Execute($"CREATE PROCEDURE {p}_del(IN Id INT, IN UserId INT) DELETE FROM {p} WHERE {p}.Id = Id");
             Db.Execute($"CREATE PROCEDURE {p}_dd(IN UserId INT) SELECT 1 AS Id, 'Fruit' AS Name UNION SELECT 2, 'Vegetable'");
             return p;
@@ -116,7 +116,7 @@ namespace Reports.Tests
         public void AUserFiltersAddsEditsAndDeletesReportRows()
         {
             var p = NewProcedures();
-            var site = NewReportUser(p, out var reportId, out _);
+            var site = NewReportUser(p, out var reportId, out var userId);
             var page = site.Get("/ReportData/Index/" + reportId);
             Assert.Contains("<input name=\"@Search\" />", page);
             Assert.Contains("<option value=\"2\" >Vegetable</option>", page);
@@ -125,8 +125,8 @@ namespace Reports.Tests
             var grid = site.Post("/ReportData/ReportDataAdd", ("Name", "cherry"), ("Kind", "1"));
             Assert.Contains("<td>cherry</td>", grid);
             var id = Db.Scalar<int>($"SELECT Id FROM {p} WHERE Name = 'cherry'");
-            Assert.Contains("<td>plum</td>", site.Post("/ReportData/ReportDataUpdate", ("Id", id.ToString()), ("Name", "plum")));
-            Assert.DoesNotContain("<td>plum</td>", site.Post("/ReportData/ReportDataDelete", ("Id", id.ToString())));
+            Assert.Contains("<td>plum" + userId + "</td>", site.Post("/ReportData/ReportDataUpdate", ("Id", id.ToString()), ("Name", "plum")));
+            Assert.DoesNotContain("<td>plum", site.Post("/ReportData/ReportDataDelete", ("Id", id.ToString())));
             site.Post("/ReportData/UpdateSearchCache", ("@Search", "pp"), ("@Kind", "1"), ("@Big", "true"));
             grid = site.Get("/ReportData/ReportDataGridViewPartial");
             Assert.Contains("<td>apple</td>", grid);

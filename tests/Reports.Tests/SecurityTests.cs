@@ -130,6 +130,7 @@ namespace Reports.Tests
             var m = new { m = "%" + role + "%" };
             var error = Db.Scalar<int>("SELECT MAX(Id) FROM ErrorLog WHERE Message LIKE @m", m);
             Assert.DoesNotContain("value=\"" + error + "\"", site.Post("/ErrorLog/Delete", ("Id", error.ToString())));
+            site.Get("/ErrorLog/DeleteAll");
             Assert.Contains(role, site.Get("/ErrorLog/Index"));
             site.Post("/ErrorLog/DeleteAll");
             Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM ErrorLog WHERE Message LIKE @m", m));
@@ -141,6 +142,7 @@ namespace Reports.Tests
             Assert.Contains(email, site.Get("/LoginLog/Index"));
             var log = Db.Scalar<int>("SELECT MAX(Id) FROM UserLoginLog WHERE UserId = " + id);
             Assert.DoesNotContain("value=\"" + log + "\"", site.Post("/LoginLog/Delete", ("Id", log.ToString())));
+            site.Get("/LoginLog/DeleteAll");
             Assert.Contains(email, site.Get("/LoginLog/Index"));
             site.Post("/LoginLog/DeleteAll");
             Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM UserLoginLog WHERE UserId = " + id));
@@ -149,10 +151,20 @@ namespace Reports.Tests
         [Fact]
         public void NonAdminGetsReportErrorOnAdminScreens()
         {
-            var site = Site.NewUser(out _);
+            var site = Site.NewUser(out var userId);
             foreach (var screen in new[] { "User", "UserIP", "UserRole", "Role", "ErrorLog", "LoginLog" })
                 Assert.Contains("User not allowed to view this screen", site.Get("/" + screen + "/Index"));
             Assert.Contains("<h2>My profile</h2>", site.Get("/MyProfile/Index"));
+            var role = Db.Unique("role");
+            foreach (var action in new[] { "ErrorLog/ErrorLogGridPartialView", "ErrorLog/Delete", "ErrorLog/DeleteAll", "LoginLog/LoginLogGridPartialView", "LoginLog/Delete", "LoginLog/DeleteAll",
+                "DashboardApiToken/DashboardAPITokenGridPartialView", "DashboardApiToken/DashboardAPITokenGridPartialViewAdd", "DashboardApiToken/DashboardAPITokenGridPartialViewUpdate", "DashboardApiToken/DashboardAPITokenGridPartialViewDelete",
+                "UserRole/UserRoleGridPartialViewAdd", "UserRole/UserRoleGridPartialViewDelete", "Role/Add", "Role/Update", "Role/Delete", "UserIP/UserIPAdd", "UserIP/UserIPDelete",
+                "User/UserAdd", "User/UserRoleAdd", "User/UserRoleDelete", "DashboardSetup/DashboardGridPartialViewAdd", "DashboardSetup/DashboardRoleGridPartialViewDelete",
+                "ReportSetup/ReportAdd", "ReportSetup/ReportDelete", "SubReportSetup/SubReportUpdate", "SubReportSetup/SubReportDelete", "SubReportSetup/ColumnRenameAdd",
+                "VerticalReportSetup/VerticalReportAdd", "VerticalReportSetup/VerticalReportDelete", "VerticalReportSetup/VerticalReportRoleAdd" })
+                Assert.Contains("User not allowed to view this screen", site.Post("/" + action, ("Id", "0"), ("Name", role), ("UserId", userId.ToString()), ("RoleId", "0"), ("IP", role)));
+            Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM Role WHERE Name = @role", new { role }));
+            Assert.Contains("User not allowed to view this screen", new Site().Post("/LoginLog/DeleteAll"));
         }
     }
 }

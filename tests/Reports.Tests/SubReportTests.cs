@@ -36,7 +36,7 @@ namespace Reports.Tests
             Assert.DoesNotContain(b, list);
 
             Assert.Contains("SQL timeout cant be less than 2 seconds", site.Post(S + "SubReportAdd", Form(b, proc, timeout: "1")));
-            Assert.Contains("Rows per page cant be less than 1", site.Post(S + "SubReportAdd", Form(b, proc, rows: "0")));
+            Assert.Contains("Rows per page cant be less than 1", site.Post(S + "SubReportAdd", Form(b, proc, rows: "-1")));
             Assert.Contains("List proc should have two parameters", site.Post(S + "SubReportAdd", Form(b, Proc("SELECT ParentId", "IN ParentId INT"))));
             Assert.Contains("must contain a &#39;Select statement&#39;", site.Post(S + "SubReportUpdate", Form(b, Proc("DO 1"), id: id)));
         }
@@ -80,6 +80,7 @@ namespace Reports.Tests
             Assert.Contains("<th>Owner user</th>", tabs);
             Assert.Contains("<td>" + userId + "</td>", tabs);
             Assert.Contains("<td>420</td>", tabs);
+            Assert.Contains("<p class=\"error\">Object reference not set", site.Get("/SubReportData/SubReportDataPartialGrid?ParentId=1&SubReportId=0"));
         }
 
         [Fact]
@@ -130,11 +131,15 @@ namespace Reports.Tests
             var site = Site.NewUser(out var userId);
             var doc = Insert("INSERT INTO ReportDocument (Name, Layout) VALUES ('doc', @layout)", new { layout = System.Text.Encoding.UTF8.GetBytes("Invoice for [ParentId]\nby user [UserId]") });
             var empty = Insert("INSERT INTO ReportDocument (Name) VALUES ('empty')", null);
+            var report = Insert("INSERT INTO Report (Name, StoredProcedure, IsActive, IsDataExportAllowed, RowsPerPage, SQLTimeout, ShowSubReportAsPopup) VALUES ('docs', 'none', 1, 0, 10, 30, 0)", null);
+            var role = Insert("INSERT INTO Role (Name) VALUES (@name)", new { name = Db.Unique("role") });
+            Db.Execute("INSERT INTO Report_ReportDocument (ReportId, ReportDocumentId) VALUES (@report, @doc), (@report, @empty); INSERT INTO ReportRole (ReportId, RoleId) VALUES (@report, @role); INSERT INTO UserRole (UserId, RoleId) VALUES (@userId, @role)", new { report, doc, empty, role, userId });
             var shown = site.Get(D + "ReportDocumentDataCallbackPanel?RecordId=77&ReportDocumentId=" + doc);
             Assert.Contains("<pre>Invoice for 77\nby user " + userId + "</pre>", shown);
             Assert.Contains("ReportDocumentDataDocumentViewPartialExport?RecordId=77&amp;ReportDocumentId=" + doc, shown);
             Assert.Equal("Invoice for 77\nby user " + userId, site.Get(D + "ReportDocumentDataDocumentViewPartialExport?RecordId=77&ReportDocumentId=" + doc));
             Assert.Contains("<pre>Report is empty from the database</pre>", site.Get(D + "ReportDocumentDataDocumentViewPartial?RecordId=1&ReportDocumentId=" + empty));
+            Assert.Contains("<pre>Report is empty from the database</pre>", Site.NewUser(out _).Get(D + "ReportDocumentDataDocumentViewPartial?RecordId=77&ReportDocumentId=" + doc));
         }
     }
 }

@@ -128,8 +128,10 @@ namespace BusinessLogic.Logic
         public List<ReportDocumentDTO> GetByReportId(int reportId) =>
             Database.Query<ReportDocumentDTO>("SELECT d.Id, d.Name FROM ReportDocument d JOIN Report_ReportDocument x ON x.ReportDocumentId = d.Id WHERE x.ReportId = @reportId ORDER BY x.Id", new { reportId });
 
+        /// <summary>The document, only where one of the user's roles may open a report that it belongs to.</summary>
         public ReportDocumentDTO GetByReportDocumentId(int reportDocumentId, int userId) =>
-            Database.First<ReportDocumentDTO>("SELECT Id, Name, Layout FROM ReportDocument WHERE Id = @reportDocumentId", new { reportDocumentId });
+            Database.First<ReportDocumentDTO>("SELECT Id, Name, Layout FROM ReportDocument WHERE Id = @reportDocumentId AND Id IN " +
+                "(SELECT x.ReportDocumentId FROM Report_ReportDocument x JOIN ReportRole rr ON rr.ReportId = x.ReportId JOIN UserRole ur ON ur.RoleId = rr.RoleId WHERE ur.UserId = @userId)", new { reportDocumentId, userId });
     }
 
     public class ReportDropDownColumnLogic

@@ -62,7 +62,8 @@ namespace Reports.Controllers
             catch (Exception ex)
             {
                 ErrorLogRepository.CaptureErrorLog(GetUserIdOrDefault(), "Home", ex.Message, ex.StackTrace);
-                return null;
+                ViewBag.Error = ex.Message;
+                return PartialView("_Error");
             }
         }
 

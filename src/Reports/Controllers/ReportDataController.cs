@@ -346,7 +346,7 @@ namespace Reports.Controllers
                     {
                         throw new Exception("The stored procedure ID must be have a variable name 'Id' with capital 'I' and small 'd' ");
                     }
-                    var value = GridViewExtension.GetEditValue<dynamic>(TrimParameterName);
+                    var value = TrimParameterName.ToLower() == "userid" ? user.Id : GridViewExtension.GetEditValue<dynamic>(TrimParameterName);
                     parameters.Add(parameter.Name, value);
                 }
 

@@ -17,6 +17,7 @@ namespace Reports.Controllers
 {
     [Authorize]
     [DebuggingFilter]
+    [AdminOnlyFilter]
     public class ReportSetupController : BaseController
     {
         private readonly string ScreenName = "ReportSetup";

@@ -129,7 +129,7 @@ namespace Reports.Controllers
             {
                 ErrorLogRepository.CaptureErrorLog(GetUserIdOrDefault(), screenName, ex.Message, null);
                 ViewData["GridException"] = ex.Message;
-                return PartialView("_SubReportDataGridList", GetGridDetailData(ParentId, SubReportId));
+                return PartialView("_SubReportDataGridList", new SubReportDataDTO { ParentId = ParentId });
             }
         }
     }

@@ -9,6 +9,7 @@ using CommonDLL.Object;
 using DatabaseDLL.Repository;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;
+using Reports.Helpers;
 
 namespace Reports.Controllers
 {
@@ -45,6 +46,7 @@ namespace Reports.Controllers
 
         public ActionResult UserTopViewPartial() => PartialView("_UserTopViewPartial");
 
+        [AdminOnlyFilter]
         public ActionResult UserGridViewPartial()
         {
             try
@@ -61,6 +63,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserUpdate(UserDTO user)
         {
             try
@@ -86,6 +89,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserDelete(UserDTO user)
         {
             try
@@ -104,6 +108,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserAdd(UserDTO user)
         {
             try
@@ -188,6 +193,7 @@ namespace Reports.Controllers
 
         #region Change Anothers Password
 
+        [AdminOnlyFilter]
         public ActionResult UserPasswordGridViewPartial()
         {
             try
@@ -204,6 +210,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserPasswordUpdate(PasswordDTO user)
         {
             try
@@ -234,6 +241,7 @@ namespace Reports.Controllers
 
         #region User Roles
 
+        [AdminOnlyFilter]
         public ActionResult UserRoleGridPartial()
         {
             try
@@ -250,6 +258,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserRoleAdd(int RoleId)
         {
             try
@@ -269,6 +278,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserRoleDelete(int Id)
         {
             try
@@ -291,6 +301,7 @@ namespace Reports.Controllers
 
         #region User IP
 
+        [AdminOnlyFilter]
         public ActionResult UserIPGridPartial()
         {
             try
@@ -308,6 +319,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserIPAdd(string IP)
         {
             try
@@ -327,6 +339,7 @@ namespace Reports.Controllers
             }
         }
 
+        [AdminOnlyFilter]
         public ActionResult UserIPDelete(int Id)
         {
             try

@@ -3,6 +3,7 @@ using CommonDLL.DTO;
 using DatabaseDLL.Repository;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;
+using Reports.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Web;
@@ -11,6 +12,7 @@ using System.Web.Mvc;
 namespace Reports.Controllers
 {
     [Authorize]
+    [AdminOnlyFilter]
     public class UserIPController : BaseController
     {
         private readonly UserIPLogic userIPLogic = new UserIPLogic();

@@ -4,6 +4,7 @@ using CommonDLL.Model;
 using DatabaseDLL.Repository;
 using Reports.Base.BaseController;
 using Reports.Controllers.Cache;
+using Reports.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Web.Mvc;
@@ -12,6 +13,7 @@ using CacheObject = CommonDLL.Object.CacheObject;
 namespace Reports.Controllers
 {
     [Authorize]
+    [AdminOnlyFilter]
     public class UserRoleController : BaseController
     {
         private UserRoleLogic userRoleLogic = new UserRoleLogic();

@@ -11,6 +11,7 @@ using System.Web.Mvc;
 namespace Reports.Controllers
 {
     [Authorize]
+    [AdminOnlyFilter]
     public class VerticalReportSetupController : Base.BaseController.BaseController
     {
         private readonly VerticalReportLogic reportLogic = new VerticalReportLogic();

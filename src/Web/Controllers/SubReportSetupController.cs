@@ -13,6 +13,7 @@ namespace Reports.Controllers
 {
     [Authorize]
     [DebuggingFilter]
+    [AdminOnlyFilter]
     public class SubReportSetupController : BaseController
     {
         private readonly StoredProcedureLogic storedProcLogic = new StoredProcedureLogic();
@@ -123,8 +124,8 @@ namespace Reports.Controllers
                 report.AddStoredProcedure = null;
                 report.EditStoredProcedure = null;
                 report.DeleteStoredProcedure = null;
-                ValidateReport(report);
                 report = SetDefaults(report);
+                ValidateReport(report);
                 subReportLogic.Update(report.Id, report.Name, report.StoredProcedure, NullableToValue(report.IsActive), user.Id, report.AddStoredProcedure, report.EditStoredProcedure, report.DeleteStoredProcedure, NullableToValue(report.IsDataExportAllowed), report.RowsPerPage, report.SQLTimeout);
                 return PartialView("_SubReportGridViewList", subReportLogic.GetAll());
             }
@@ -166,8 +167,8 @@ namespace Reports.Controllers
                 report.AddStoredProcedure = null;
                 report.EditStoredProcedure = null;
                 report.DeleteStoredProcedure = null;
-                ValidateReport(report);
                 report = SetDefaults(report);
+                ValidateReport(report);
                 subReportLogic.Add(report.Name, report.StoredProcedure, NullableToValue(report.IsActive), user.Id, report.AddStoredProcedure, report.EditStoredProcedure, report.DeleteStoredProcedure, NullableToValue(report.IsDataExportAllowed), report.RowsPerPage, report.SQLTimeout);
                 return PartialView("_SubReportGridViewList", subReportLogic.GetAll());
             }

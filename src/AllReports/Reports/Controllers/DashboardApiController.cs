@@ -117,6 +117,7 @@ namespace Reports.Controllers
             try
             {
                 var dashboardIdValue = Cache.GetObjectByKeyAsInt(CacheVariable.CacheDashboardApiId);
+                DoCache(CacheVariable.CacheDashboardApiId); // one report for each Index visit that passed the token checks
                 var dashboardTokenSettings = dashboardApiTokenLogic.GetById(dashboardIdValue);
 
                 var userId = IntHelper.GetDefaultInt(dashboardTokenSettings.ImpersonateUserId);
@@ -132,7 +133,7 @@ namespace Reports.Controllers
             catch (Exception ex)
             {
                 ErrorLogRepository.CaptureErrorLog(GetUserIdOrDefault(), ScreenName, ex.Message, ex.StackTrace);
-                return null;
+                return View("ErrorAPI", new ErrorLogDTO { Message = ErrorMessage });
             }
         }
 

@@ -11,8 +11,10 @@ namespace Reports.Controllers
     using DatabaseDLL.Repository;
     using Reports.Base.BaseController;
     using Reports.Controllers.Cache;
+    using Reports.Helpers;
 
     [Authorize]
+    [AdminOnlyFilter]
     public class DashboardSetupController : BaseController
     {
         private readonly DashboardLogic dashboardLogic = new DashboardLogic();

@@ -8,8 +8,10 @@ namespace Reports.Controllers
     using DatabaseDLL.Repository;
     using Reports.Base.BaseController;
     using Reports.Controllers.Cache;
+    using Reports.Helpers;
 
     [Authorize]
+    [AdminOnlyFilter]
     public class ErrorLogController : BaseController
     {
         private readonly ErrorLogLogic errorLogLogic = new ErrorLogLogic();
@@ -59,6 +61,7 @@ namespace Reports.Controllers
             }
         }
 
+        [HttpPost]
         public ActionResult DeleteAll()
         {
             try
@@ -76,6 +79,7 @@ namespace Reports.Controllers
             }
         }
 
+        [HttpPost]
         public ActionResult Delete(int Id)
         {
             try

@@ -8,7 +8,9 @@ namespace Reports.Controllers
     using DatabaseDLL.Repository;
     using Reports.Base.BaseController;
     using Reports.Controllers.Cache;
+    using Reports.Helpers;
 
+    [AdminOnlyFilter]
     public class LoginLogController : BaseController
     {
         private readonly UserLoginLogLogic userLoginLogLogic = new UserLoginLogLogic();
@@ -54,6 +56,7 @@ namespace Reports.Controllers
             }
         }
 
+        [HttpPost]
         public ActionResult Delete(int Id)
         {
             try
@@ -71,6 +74,7 @@ namespace Reports.Controllers
             }
         }
 
+        [HttpPost]
         public ActionResult DeleteAll()
         {
             try
