@@ -145,9 +145,10 @@ namespace Reports.Controllers
                 var report = StiMvcDesigner.GetReportObject();
                 var idString = Request.QueryString["Id"].ToString();
                 var packedString = report.SavePackedReportToString();
-                if (GetUserInfo().IsUserAdmin == false && dashboardLogic.CanUserEdit(int.Parse(idString), GetUserInfo().Id) == false)
+                var user = GetUserInfo();
+                if (user.IsUserAdmin == false && dashboardLogic.CanUserEdit(int.Parse(idString), user.Id) == false)
                     throw new Exception("User not allowed to view this screen");
-                if (dashboardLogic.GetById(int.Parse(idString), GetUserInfo().Id).IsLocked == true)
+                if (dashboardLogic.GetById(int.Parse(idString), user.Id).IsLocked == true)
                     throw new Exception("Dashboard is locked for editing");
                 dashboardLogic.SaveReportAsByte(int.Parse(idString), packedString);
                 return StiMvcDesigner.SaveReportResult("Report saved");
