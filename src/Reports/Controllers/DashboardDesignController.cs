@@ -81,9 +81,9 @@ namespace Reports.Controllers
             }
             else
             {
-                var fileLocation = System.IO.File.ReadAllBytes(Server.MapPath("~/Content/Dashboards/DefaultReport.mrt"));
+                var fileBytes = System.IO.File.ReadAllBytes(Server.MapPath("~/Content/Dashboards/DefaultReport.mrt"));
                 report.ReportName = "MyReportName"; // Dashboards MUST have a name if other settings than default is used
-                report.Load(fileLocation);
+                report.Load(fileBytes);
             }
 
             DashboardSettings.Settings(report, GetUserIdOrDefault());

@@ -183,10 +183,10 @@ namespace Reports.Controllers
             try
             {
                 var isEdit = model.CanEdit.HasValue && model.CanEdit.Value;
-                var dashKicEditedId = Cache.GetObjectByKeyAsInt(CacheVariable.CachDashboardEditedId);
-                dashboardRoleLogic.Add(dashKicEditedId, model.RoleId, isEdit, GetUserInfo().Id);
+                var dashboardEditedId = Cache.GetObjectByKeyAsInt(CacheVariable.CachDashboardEditedId);
+                dashboardRoleLogic.Add(dashboardEditedId, model.RoleId, isEdit, GetUserInfo().Id);
 
-                var result = dashboardRoleLogic.GetByDashboardId(dashKicEditedId);
+                var result = dashboardRoleLogic.GetByDashboardId(dashboardEditedId);
 
                 return PartialView("_DashboardRoleGridPartialView", result);
             }

@@ -94,7 +94,7 @@ namespace Reports.Controllers
                     {
                         var foreignKeyParameter = dropDownLists.Where(x => x.Column == param.Name.Trim('@')).SingleOrDefault();
 
-                        var serachDataValue = foreignKeyParameter ==  null ? null : foreignKeyParameter.StoredProcedure;
+                        var dropDownStoredProcedure = foreignKeyParameter ==  null ? null : foreignKeyParameter.StoredProcedure;
 
                         if (param.Default == "null")
                         {
@@ -102,7 +102,7 @@ namespace Reports.Controllers
                             {
                                 DataType = param.Type,
                                 Value = null,
-                                StoredProcedure = serachDataValue,
+                                StoredProcedure = dropDownStoredProcedure,
                                 Name = param.Name
                             });
                         }
@@ -114,7 +114,7 @@ namespace Reports.Controllers
                             {
                                 DataType = param.Type,
                                 Value = value,
-                                StoredProcedure = serachDataValue,
+                                StoredProcedure = dropDownStoredProcedure,
                                 Name = param.Name
                             });
                         }

@@ -73,7 +73,7 @@ namespace Reports.Controllers
         {
             ReportDocumentDTO report = reportDocumentLogic.GetByReportDocumentId(documentReportId, GetUserIdOrDefault());
             if (report == null || report.Layout == null)
-                return ErrorXTrareport("Report is empty from the database");
+                return ErrorXtraReport("Report is empty from the database");
 
             XtraReport result = new XtraReport();
             using (var stream = new MemoryStream(report.Layout))
@@ -101,10 +101,10 @@ namespace Reports.Controllers
             }
             catch (Exception x)
             {
-                return DevExpress.Web.Mvc.DocumentViewerExtension.ExportTo(ErrorXTrareport(x.Message));
+                return DevExpress.Web.Mvc.DocumentViewerExtension.ExportTo(ErrorXtraReport(x.Message));
             }
         }
-        public XtraReport ErrorXTrareport(string message)
+        public XtraReport ErrorXtraReport(string message)
         {
             XtraReport result = new XtraReport();
             var label = new XRLabel();

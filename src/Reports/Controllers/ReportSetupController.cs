@@ -95,8 +95,8 @@ namespace Reports.Controllers
             if (!string.IsNullOrEmpty(report.AddStoredProcedure))
             {
                 string addStoredProcedureName = report.AddStoredProcedure;                    
-                List<StoredProcedureParameterDTO> paraLIst = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(addStoredProcedureName);
-                if (paraLIst.Count <= 0)
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(addStoredProcedureName);
+                if (parameterList.Count <= 0)
                 {
                     throw new Exception("The add procedure must contain at least one parameter");
                 }
@@ -104,14 +104,14 @@ namespace Reports.Controllers
             if (!string.IsNullOrEmpty(report.DeleteStoredProcedure))
             {
                 string deleteStoredProcedureName = report.DeleteStoredProcedure;                    
-                List<StoredProcedureParameterDTO> paraLIst = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(deleteStoredProcedureName);
-                bool existsException = paraLIst.Exists(x => x.Name.ToLower() == "@userid");
-                if (!existsException)
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(deleteStoredProcedureName);
+                bool parameterExists = parameterList.Exists(x => x.Name.ToLower() == "@userid");
+                if (!parameterExists)
                 {
                     throw new Exception("The delete stored procedure must contain a 'userid' parameter");
                 }
-                existsException = paraLIst.Exists(x => x.Name.ToLower() == "@id");
-                if (!existsException)
+                parameterExists = parameterList.Exists(x => x.Name.ToLower() == "@id");
+                if (!parameterExists)
                 {
                     throw new Exception("The delete stored procedure must contain an 'id' parameter");
                 }
@@ -120,9 +120,9 @@ namespace Reports.Controllers
             if (!string.IsNullOrEmpty(report.EditStoredProcedure))
             {
                 string editStoredProcedureName = report.EditStoredProcedure;
-                List<StoredProcedureParameterDTO> paraLIst = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(editStoredProcedureName);
-                bool existsException = paraLIst.Exists(x => x.Name.ToLower() == "@id");
-                if (!existsException)
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(editStoredProcedureName);
+                bool parameterExists = parameterList.Exists(x => x.Name.ToLower() == "@id");
+                if (!parameterExists)
                 {
                     throw new Exception("The edit stored procedure must contain an 'id' parameter");
                 }                    

@@ -65,9 +65,9 @@ namespace Reports.Controllers
             }
         }
 
-        private bool NullableToValue(bool? test)
+        private bool NullableToValue(bool? value)
         {
-            if(test.HasValue && test.Value)
+            if(value.HasValue && value.Value)
             {
                 return true;
             }
