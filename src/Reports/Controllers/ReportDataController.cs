@@ -275,20 +275,17 @@ namespace Reports.Controllers
                 else if (reportDropDowncolumnLogic.GetByReportId(reportId).Where(x => x.Column == param.Name.Trim('@')).SingleOrDefault() != null)
                 {
                     string value = EditorExtension.GetValue<dynamic>(param.Name);
-                    var key = param.Name;
-                        Cache.CacheObject(new CacheObject { Key = key, Value = value == null ? value : value.ToString() });
+                        Cache.CacheObject(new CacheObject { Key = param.Name, Value = value == null ? value : value.ToString() });
                     }
                     else if (param.Type.ToLower() == "bit")
                     {
                         var value = EditorExtension.GetValue<bool>(param.Name);
-                        var key = param.Name;
-                        Cache.CacheObject(new CacheObject { Key = key, Value = value == true ? "1" : "0" });
+                        Cache.CacheObject(new CacheObject { Key = param.Name, Value = value == true ? "1" : "0" });
                     }
                     else
                     {
                         var value = GridViewExtension.GetEditValue<dynamic>(param.Name);
-                        var key = param.Name;
-                        Cache.CacheObject(new CacheObject { Key = key, Value = value == null ? value : value.ToString() });
+                        Cache.CacheObject(new CacheObject { Key = param.Name, Value = value == null ? value : value.ToString() });
                     }
                 }
 
@@ -429,7 +426,7 @@ namespace Reports.Controllers
                 var report = reportLogic.GetByReportId(reportId, user.Id);
 
                 var parameters = new Dapper.DynamicParameters();
-                parameters.Add("@Id", (int)Id);
+                parameters.Add("@Id", Id);
                 parameters.Add("@UserId", user.Id);
 
                 storedProcedureLogic.ExecuteWithParameters(report.DeleteStoredProcedure, parameters);

@@ -75,7 +75,7 @@ namespace Reports.Controllers
             if (report == null || report.Layout == null)
                 return ErrorXtraReport("Report is empty from the database");
 
-            XtraReport result = new XtraReport();
+            XtraReport result;
             using (var stream = new MemoryStream(report.Layout))
             {
                 result = XtraReport.FromStream(stream, true);

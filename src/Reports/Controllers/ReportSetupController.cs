@@ -87,15 +87,13 @@ namespace Reports.Controllers
                 throw new Exception("rows per page can not be less than 1");
             }
 
-            string storedProcedureName = report.StoredProcedure;
-            if(!storedProcLogic.GetStoredProcedureText(storedProcedureName).ToLower().Contains("select"))
+            if(!storedProcLogic.GetStoredProcedureText(report.StoredProcedure).ToLower().Contains("select"))
             {
                 throw new Exception("List stored procedure must contain a 'Select statement'");
             }                
             if (!string.IsNullOrEmpty(report.AddStoredProcedure))
             {
-                string addStoredProcedureName = report.AddStoredProcedure;                    
-                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(addStoredProcedureName);
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(report.AddStoredProcedure);
                 if (parameterList.Count <= 0)
                 {
                     throw new Exception("The add procedure must contain at least one parameter");
@@ -103,8 +101,7 @@ namespace Reports.Controllers
             }
             if (!string.IsNullOrEmpty(report.DeleteStoredProcedure))
             {
-                string deleteStoredProcedureName = report.DeleteStoredProcedure;                    
-                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(deleteStoredProcedureName);
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(report.DeleteStoredProcedure);
                 bool parameterExists = parameterList.Exists(x => x.Name.ToLower() == "@userid");
                 if (!parameterExists)
                 {
@@ -119,8 +116,7 @@ namespace Reports.Controllers
 
             if (!string.IsNullOrEmpty(report.EditStoredProcedure))
             {
-                string editStoredProcedureName = report.EditStoredProcedure;
-                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(editStoredProcedureName);
+                List<StoredProcedureParameterDTO> parameterList = storedProcedureParameterLogic.GetByParametersByStoredProcedureName(report.EditStoredProcedure);
                 bool parameterExists = parameterList.Exists(x => x.Name.ToLower() == "@id");
                 if (!parameterExists)
                 {
