@@ -146,11 +146,12 @@ namespace Reports.Controllers
                 var idString = Request.QueryString["Id"].ToString();
                 var packedString = report.SavePackedReportToString();
                 var user = GetUserInfo();
-                if (user.IsUserAdmin == false && dashboardLogic.CanUserEdit(int.Parse(idString), user.Id) == false)
+                var id = int.Parse(idString);
+                if (user.IsUserAdmin == false && dashboardLogic.CanUserEdit(id, user.Id) == false)
                     throw new Exception("User not allowed to view this screen");
-                if (dashboardLogic.GetById(int.Parse(idString), user.Id).IsLocked == true)
+                if (dashboardLogic.GetById(id, user.Id).IsLocked == true)
                     throw new Exception("Dashboard is locked for editing");
-                dashboardLogic.SaveReportAsByte(int.Parse(idString), packedString);
+                dashboardLogic.SaveReportAsByte(id, packedString);
                 return StiMvcDesigner.SaveReportResult("Report saved");
             }
             catch (Exception x)
